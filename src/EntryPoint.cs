@@ -113,6 +113,85 @@ namespace TrophyHunter2
             // Get the file version of this assembly and return it in string representation.
             return this.GetType().Module.Assembly.GetName().Version.ToString();
         }
+
+        protected override void Startup()
+        {
+            instance = this;
+            m_View = base.Host.LoadViewResource("TrophyHunter2.mainView.xml", GetType().Assembly);
+
+            m_listOnlineTrophies = (List)getControl("lstOnline");
+            m_checkOnlineEnabled = (Checkbox)getControl("chkOnlineEnabled");
+            m_textWaitingUpdates = (StaticText)getControl("txtWaitingUpdates");
+            m_sendButton = (PushButton)getControl("btnSend");
+            m_connectButton = (PushButton)getControl("btnConnect");
+
+            m_checkboxMoveToTop = (Checkbox)getControl("chkMoveToTop");
+            m_checkboxTrackTrophies = (Checkbox)getControl("chkTrackTrophies");
+            m_checkboxAddTrophyMobs = (Checkbox)getControl("chkAddTrophyMobs");
+            m_checkboxMoveTrophyToTop = (Checkbox)getControl("chkMoveTrophyToTop");
+            m_checkboxSelectTrophy = (Checkbox)getControl("chkSelectTrophy");
+            m_checkboxTrophyNotify = (Checkbox)getControl("chkTrophyNotify");
+
+            m_comboSaveAs = (Choice)getControl("cboSaveAs");
+
+            m_checkboxTrackKills = (Checkbox)getControl("chkTrackKills");
+            m_checkboxAddMobs = (Checkbox)getControl("chkAddMobs");
+            m_buttonAddMonster = (PushButton)getControl("btnAddMonster");
+            m_buttonAddTrophy = (PushButton)getControl("btnAddTrophy");
+            m_buttonIncrement = (PushButton)getControl("btnIncrement");
+            m_buttonDecrement = (PushButton)getControl("btnDecrement");
+            m_buttonDelete = (PushButton)getControl("btnDelete");
+            m_buttonCheckVersion = (PushButton)getControl("btnCheckVersion");
+
+            m_buttonMobSortName = (PushButton)getControl("btnMobSortName");
+            m_buttonMobSortCount = (PushButton)getControl("btnMobSortCount");
+            m_buttonMobSortSession = (PushButton)getControl("btnMobSortSession");
+            m_buttonTrophySortName = (PushButton)getControl("btnTrophySortName");
+            m_buttonTrophySortCount = (PushButton)getControl("btnTrophySortCount");
+            m_buttonTrophySortSession = (PushButton)getControl("btnTrophySortSession");
+
+            m_editManualName = (Edit)getControl("edtManualName");
+
+            m_mobList = new MobList((List)getControl("lstMonsters"));
+            m_trophyList = new TrophyList((List)getControl("lstTrophies"));
+            m_online = new Online(m_listOnlineTrophies);
+            m_timer = new Decal.Interop.Input.Timer();
+
+            m_WorldFilter = base.Host.World;
+            m_Character = base.Host.CharacterStats;
+            m_EchoFilter = base.Host.EchoFilter;
+
+            m_WorldFilter.CreateObject += WorldFilter_CreateObject;
+            m_WorldFilter.ReleaseObject += WorldFilter_ReleaseObject;
+            m_EchoFilter.EchoMessage += m_EchoFilter_EchoMessage;
+            m_Character.LoginComplete += CharacterStats_LoginComplete;
+            m_timer.Timeout += SelectionTimer_Fired;
+            foreach (PushButton button in getButtons())
+                button.Accepted += Button_Pressed;
+        }
+
+        protected override void Shutdown()
+        {
+            SaveSettings();
+
+            m_WorldFilter.CreateObject -= WorldFilter_CreateObject;
+            m_WorldFilter.ReleaseObject -= WorldFilter_ReleaseObject;
+            m_EchoFilter.EchoMessage -= m_EchoFilter_EchoMessage;
+            m_Character.LoginComplete -= CharacterStats_LoginComplete;
+            m_timer.Timeout -= SelectionTimer_Fired;
+            foreach (PushButton button in getButtons())
+                button.Accepted -= Button_Pressed;
+        }
+
+        private PushButton[] getButtons()
+        {
+            return new PushButton[] {
+                m_buttonAddMonster, m_buttonAddTrophy, m_buttonIncrement, m_buttonDecrement, m_buttonDelete,
+                m_buttonMobSortName, m_buttonMobSortCount, m_buttonMobSortSession,
+                m_buttonTrophySortName, m_buttonTrophySortCount, m_buttonTrophySortSession,
+                m_sendButton, m_connectButton, m_buttonCheckVersion
+            };
+        }
         
         private void WorldFilter_CreateObject(WorldObject item)
         {
@@ -278,7 +357,6 @@ namespace TrophyHunter2
                     string corpse = m_corpses[m_objectToCorpse[id]];
                     if (m_trophyList.findTrophy(name) != null)
                     {
-                        m_trophyList.addTrophy(name, corpse, 1);
                         int sessionCount = m_mobList.addTrophy(corpse, name, 1);
                         int mobKills = m_mobList.findMob(corpse).kills;
                         int perc = mobKills > 0 ? (sessionCount * 100) / mobKills : 0;
@@ -526,7 +604,7 @@ namespace TrophyHunter2
 
                 foreach (string mobName in keys)
                 {
-                    if (mobName.Equals("Online Trophies"))
+                    if (mobName.Equals("Online Trophies", StringComparison.OrdinalIgnoreCase))
                         continue;
                     RegistryKey data = m_hkeyTrophyStats.OpenSubKey(mobName);
                     

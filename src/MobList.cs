@@ -46,6 +46,41 @@ namespace TrophyHunter2
 		private int lastSortCol;
 		private bool lastSortAscending;
 
+		/*
+		 * MobList Constructor
+		 * 
+		 * theList	=	the List GUI object used to show the monsters and their trophies
+		 */
+		public MobList(Decal.Interop.Controls.List theList)
+		{
+			REAL_ICON = new int[] {
+				IDI_ICON_TREE_BOTTOM,
+				IDI_ICON_TREE_CLOSED,
+				IDI_ICON_TREE_EMPTY,
+				IDI_ICON_TREE_LEAF,
+				IDI_ICON_TREE_OPEN,
+				IDI_ICON_TREE_ROOT
+			};
+			TEXT_ICON = new string[] {
+				"|X_BOTTOM",
+				"|I_CLOSED",
+				"|I_EMPTY",
+				"|I_LEAF",
+				"|I_OPEN",
+				"|I_ROOT"
+			};
+			LIST_SELECTED_COLOR = RGB(69, 69, 69);
+			LIST_UNSELECTED_COLOR = RGB(0, 0, 0);
+
+			m_list = theList;
+			mobs = new System.Collections.Generic.Dictionary<string,Mob>(StringComparer.OrdinalIgnoreCase);
+			sessionMode = SESSION_MODE_COUNT;
+			selectedRow = -1;
+			lastSortCol = COLUMN_NAME;
+			lastSortAscending = true;
+			m_list.Change += listClicked;
+		}
+
 		public int addTrophy(string mob, string trophy, int count) 
 		{
 			Mob m = findMob(mob);

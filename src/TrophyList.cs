@@ -67,6 +67,16 @@ namespace TrophyHunter2
         private int lastSortCol = COLUMN_NAME;        
         private bool lastSortAscending = true;
 
+        /// <summary>
+        /// TrophyList Constructor: theList is the List GUI object used to show the trophies.
+        /// </summary>
+        public TrophyList(List theList)
+        {
+            m_list = theList;
+            trophies = new Dictionary<string, Trophy>();
+            m_list.Change += listClicked;
+        } // end TrophyList(List theList)
+
         // interface
         #region Public Performers
 

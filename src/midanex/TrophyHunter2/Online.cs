@@ -47,6 +47,7 @@ namespace TrophyHunter2
 		public Online(List theList)
 		{
 			m_list = theList;
+			m_list.Change += listClicked;
 		}
 
 		/*
