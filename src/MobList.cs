@@ -502,7 +502,7 @@ namespace TrophyHunter2
 						switch (lastSortCol)
 						{
 							case COLUMN_NAME:
-								Array.Sort(names,array);
+								Array.Sort((string[])names.Clone(),array);
 								break;
 							case COLUMN_KILL_COUNT:
 								iArray = new int[py];
@@ -785,7 +785,7 @@ namespace TrophyHunter2
 				switch(sortColumn) 
 				{
 					case COLUMN_NAME:
-						Array.Sort(names,array);
+						Array.Sort((string[])names.Clone(),array);
 						break;
 					case COLUMN_KILL_COUNT:
 						iArray = new int[l];

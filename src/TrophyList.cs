@@ -513,7 +513,7 @@ namespace TrophyHunter2
                         switch (lastSortCol)
                         {
                             case 1: // name
-                                Array.Sort(mobNames, indexer);
+                                Array.Sort((string[])mobNames.Clone(), indexer);
                                 break;
                             case 2: // kill count
                                 int[] mobValues = new int[mobCount];
@@ -681,7 +681,7 @@ namespace TrophyHunter2
                 switch (sortColumn)
                 {
                     case 1: // name
-                        Array.Sort(trophyNames, indexer);
+                        Array.Sort((string[])trophyNames.Clone(), indexer);
                         break;
                     case 2: // kill count
                         int[] trophyValues = new int[nt];

@@ -13,6 +13,12 @@ namespace TrophyHunter2.Tests
         protected const string BOB = PLAYERS + "\\50000001";
         protected const string LOGIN = "login 0x50000001 \"Bob Smith\" Frostfell 20 1000000";
 
+        // Bob logged in, with Add mobs on, the monster Drudge Skulker and its trophy Pyreal Mote.
+        protected static readonly string[] DRUDGE_WITH_MOTE = {
+            LOGIN, "check chkAddMobs on", "type edtManualName \"Drudge Skulker\"", "click btnAddMonster",
+            "type edtManualName \"Pyreal Mote\"", "click btnAddTrophy"
+        };
+
         private readonly StringWriter m_output = new StringWriter();
         protected DecalHost.Game Game;
 
@@ -39,6 +45,17 @@ namespace TrophyHunter2.Tests
                 Game.Pump(0);
             }
             return m_output.ToString();
+        }
+
+        // Stores a monster of Bob's and its trophies (name, count, ...), as an earlier game would have.
+        protected static void Seed(string mob, int kills, params object[] trophies)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(BOB + "\\" + mob))
+            {
+                key.SetValue("Kills", kills);
+                for (int i = 0; i < trophies.Length; i += 2)
+                    key.CreateSubKey("Trophies").SetValue((string)trophies[i], trophies[i + 1]);
+            }
         }
 
         protected static object Value(string key, string name)
