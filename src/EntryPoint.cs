@@ -571,6 +571,9 @@ namespace TrophyHunter2
                 string save_name = save_as == null ? m_Character.Name : save_as.ToString();
                 string save_key = string.Format("{0:X}", m_Me);
 
+                // read before the loop below: under Mono, closing its key for this character closes this one too
+                bool enabled = Convert.ToBoolean(key.GetValue("Online Enabled"));
+
                 // add as many known characters as we can
                 String[] keys = Registry.LocalMachine.CreateSubKey("Software\\Decal Plugins\\Trophy Hunter\\Players").GetSubKeyNames();
                 foreach(String subkey in keys){
@@ -586,8 +589,6 @@ namespace TrophyHunter2
                     subData.Close();
                 }
 
-                bool enabled = Convert.ToBoolean(key.GetValue("Online Enabled"));
-                
                 key.Close();
                 #endregion
 
