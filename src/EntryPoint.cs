@@ -355,8 +355,15 @@ namespace TrophyHunter2
                     WorldObject obj = m_WorldFilter[id];
                     string name = obj.Strings(StringValueKey.keyName, null);
                     string corpse = m_corpses[m_objectToCorpse[id]];
-                    if (m_trophyList.findTrophy(name) != null)
+                    bool known = m_mobList.findMob(corpse) != null;
+                    if (m_trophyList.findTrophy(name) != null && (known || m_checkboxAddTrophyMobs.Checked))
                     {
+                        if (!known)
+                        {
+                            RegistryKey data = m_hkeyTrophyStats.CreateSubKey(corpse);
+                            m_mobList.addMob(data, corpse);
+                            data.Close();
+                        }
                         int sessionCount = m_mobList.addTrophy(corpse, name, 1);
                         int mobKills = m_mobList.findMob(corpse).kills;
                         int perc = mobKills > 0 ? (sessionCount * 100) / mobKills : 0;
@@ -566,6 +573,8 @@ namespace TrophyHunter2
                 m_checkboxTrophyNotify.Checked = Convert.ToBoolean(key.GetValue("Trophy Notify"));
                 int locationX = Convert.ToInt32(key.GetValue("LocationX"));
                 int locationY = Convert.ToInt32(key.GetValue("LocationY"));
+                if (locationX != 0 || locationY != 0)
+                    m_View.Position = new Rectangle(locationX, locationY, m_View.Position.Width, m_View.Position.Height);
 
                 object save_as = key.GetValue("Save As");
                 string save_name = save_as == null ? m_Character.Name : save_as.ToString();

@@ -124,6 +124,7 @@ namespace TrophyHunter2
                 trophies.Add(trophy, m);
                 m.row = m_list.AddRow();
             }
+            int shownMobs = collapse(m.row); // its monsters are shown again below, counted
             if (mobName != null)
             {
                 m.addFromMob(mobName, count);
@@ -133,6 +134,14 @@ namespace TrophyHunter2
                 m.count += count;
             }
             updateRowText(m.row, m);
+            if (EntryPoint.getInstance().isMoveTrophyToTop() && m.row != 0)
+            {
+                move(m.row, 0);
+            }
+            if (shownMobs > 0)
+            {
+                expand(m.row);
+            }
         } // end addTrophy(string trophy, string mobName, int count)
 
         /// <summary>

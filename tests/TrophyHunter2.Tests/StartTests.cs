@@ -52,5 +52,21 @@ namespace TrophyHunter2.Tests
             Assert.Matches(" \\d: Alice \\(Thistledown\\)", output);
             Assert.Matches("\\*\\d: Bob Smith \\(Frostfell\\)", output);
         }
+
+        [Fact]
+        public void LoginPutsTheViewBackWhereItWasSavedForTheCharacter()
+        {
+            using (RegistryKey bob = Registry.LocalMachine.CreateSubKey(BOB))
+            {
+                bob.SetValue("LocationX", 420);
+                bob.SetValue("LocationY", 77);
+            }
+
+            Play(LOGIN);
+            Game.Stop();
+
+            Assert.Equal(420, Value(BOB, "LocationX"));
+            Assert.Equal(77, Value(BOB, "LocationY"));
+        }
     }
 }

@@ -33,6 +33,36 @@ namespace TrophyHunter2.Tests
         }
 
         [Fact]
+        public void WithMoveTrophyToTopACountedTrophyMovesToTheTopRowKeepingItsExpansion()
+        {
+            Play(DRUDGE_WITH_MOTE);
+            Play("type edtManualName \"Mana Stone\"", "click btnAddTrophy", "cell lstTrophies 0 1", "check chkTrackTrophies on",
+                "check chkMoveTrophyToTop on", "spawn 200 \"Corpse of Drudge Skulker\"", "spawn 201 \"Mana Stone\" 200", "select 201");
+
+            string output = Play("loot", "show lstTrophies");
+
+            Assert.EndsWith("0: |I_OPEN | Mana Stone | 1 | 0\n1: |X_BOTTOM | Drudge Skulker | 1 (100%) | 0\n"
+                + "2: |I_CLOSED | Pyreal Mote | 0 | 0\n", output);
+        }
+
+        [Fact]
+        public void ATrophyFromAnUnlistedMonsterAddsTheMonsterWithAddTrophyMobsAndIsNotCountedWithout()
+        {
+            Play(DRUDGE_WITH_MOTE);
+            Play("check chkTrackTrophies on", "check chkAddTrophyMobs on", "spawn 300 \"Corpse of Mosswart\"",
+                "spawn 301 \"Pyreal Mote\" 300", "select 301");
+
+            string added = Play("loot", "show lstMonsters");
+            string ignored = Play("check chkAddTrophyMobs off", "spawn 400 \"Corpse of Olthoi\"", "spawn 401 \"Pyreal Mote\" 400",
+                "select 401", "loot", "show lstTrophies");
+
+            Assert.Equal("TrophyHunter2: 1 Pyreal Mote recieved from 0 Mosswart (0% of kills)\n"
+                + "0: |I_CLOSED | Drudge Skulker | 0 | 0\n1: |I_CLOSED | Mosswart | 0 | 0\n", added);
+            Assert.Equal(1, Value(BOB + "\\Mosswart\\Trophies", "Pyreal Mote"));
+            Assert.Equal("0: |I_CLOSED | Pyreal Mote | 1 | 0\n", ignored);
+        }
+
+        [Fact]
         public void AnItemInThePlayersOwnCorpseIsIgnored()
         {
             Play(DRUDGE_WITH_MOTE);
