@@ -120,6 +120,23 @@ namespace TrophyHunter2.Tests
             Assert.Equal(29, m_site.Totals["kills Mite"]);
         }
 
+        [Fact]
+        public void KillsMadeOrAVersionCheckAskedWhileAnUpdateIsOnItsWayLeaveItAloneAndAllKillsReachTheSite()
+        {
+            StartSite("1.0");
+            Play(CONNECT);
+            Await(LIST, "lstOnline");
+
+            string output = "";
+            for (int i = 0; i < 28; i++)
+                output += Play("spawn " + (300 + i) + " Mite", "kill \"You killed the Mite!\"", "release " + (300 + i));
+            output += Play("click btnCheckVersion", "wait 1000", "logoff") + Await("Waiting: 0", "txtWaitingUpdates");
+
+            Assert.DoesNotContain("error", output);
+            Assert.Equal(28, m_site.Totals["kills Mite"]);
+            Assert.Equal("on\n", Play("show chkOnlineEnabled"));
+        }
+
         [Theory]
         [InlineData("1.0.0.0", "You are running the current version of Trophy Hunter 1.0.0.0\n")]
         [InlineData("1.2.0.0", "A newer version of Trophy Hunter is available!  Upgrade to 1.2.0.0 at http://www.trophies.example/\n")]

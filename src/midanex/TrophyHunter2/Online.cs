@@ -91,7 +91,7 @@ namespace TrophyHunter2
 		{
 			try
 			{
-				if (updatedMobs.Count == 0) return;
+				if (updatedMobs.Count == 0 || lastRequest != REQUEST_NONE) return;
 
 				EntryPoint.DEBUG("Creating update...");
 				StringBuilder sb = new StringBuilder();
@@ -139,6 +139,9 @@ namespace TrophyHunter2
 					postData.Add("level", EntryPoint.getInstance().getCharacterLevel());
 					postData.Add("monarch", EntryPoint.getInstance().getMonarch());
 				}
+				// what is queued from here on waits for the next update
+				updatedMobs.Clear();
+				waitingUpdates = 0;
 				PerformRequest(REQUEST_SEND_UPDATE, "update.php", "POST", postData, async);
 			}
 			catch (Exception e)
@@ -331,7 +334,8 @@ namespace TrophyHunter2
 			{
 				if (lastRequest != REQUEST_NONE)
 				{
-					throw new Exception("last web request has not finished.  last request was " + lastRequest);
+					EntryPoint.USER_DEBUG("last web request has not finished.  last request was " + lastRequest);
+					return;
 				}
 
 				collection.Add("server", EntryPoint.getInstance().getServerName());
@@ -515,9 +519,7 @@ namespace TrophyHunter2
 						EntryPoint.DEBUG("Server received your update, sends back a new key");
 						onlineKey = strText;
 						lastRequest = REQUEST_NONE;
-						updatedMobs.Clear();
-						waitingUpdates = 0;
-						EntryPoint.getInstance().setUpdateText("Waiting: 0");
+						EntryPoint.getInstance().setUpdateText("Waiting: " + waitingUpdates);
 						break;
 					default:
 						EntryPoint.DEBUG("Unknown web request " + lastRequest + " was performed");
