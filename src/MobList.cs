@@ -85,11 +85,12 @@ namespace TrophyHunter2
 		{
 			Mob m = findMob(mob);
 			Trophy t = m.addTrophy(trophy,count);
+			t.sessionCount += count;
 			updateRowText(m.row,m);
 
 			RegistryKey mobKey = EntryPoint.getInstance().getStatsKey().CreateSubKey(m.name);
 			RegistryKey trophyKey =mobKey.CreateSubKey("Trophies");
-			EntryPoint.getInstance().getTrophyList().addTrophy(trophy, m.name, count);
+			EntryPoint.getInstance().getTrophyList().addTrophy(trophy, m.name, count, true);
 			trophyKey.SetValue(trophy,t.count);
 
 			trophyKey.Close();

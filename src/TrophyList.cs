@@ -115,7 +115,7 @@ namespace TrophyHunter2
         /// <summary>
         /// Add a trophy to the miniquest list.
         /// </summary>
-        public void addTrophy(string trophy, string mobName, int count)
+        public void addTrophy(string trophy, string mobName, int count, bool session = false)
         {
             Trophy m = findTrophy(trophy);
             if (m == null)
@@ -128,6 +128,11 @@ namespace TrophyHunter2
             if (mobName != null)
             {
                 m.addFromMob(mobName, count);
+                if (session) // taken this session, not restored at login
+                {
+                    m.sessionCount += count;
+                    m.mobs[mobName].sessionCount += count;
+                }
             }
             else
             {

@@ -64,7 +64,7 @@ namespace TrophyHunter2.Tests
             string output = Play("click btnIncrement", "click btnIncrement", "click btnDecrement",
                 "cell lstMonsters 0 0", "cell lstMonsters 2 1", "click btnIncrement", "show lstMonsters");
 
-            Assert.Equal("0: |I_OPEN | Drudge Skulker | 1 | 1\n1: |X_BOTTOM | Pyreal Mote | 1 (100%) | 0\n", output);
+            Assert.Equal("0: |I_OPEN | Drudge Skulker | 1 | 1\n1: |X_BOTTOM | Pyreal Mote | 1 (100%) | 1\n", output);
             Assert.Equal(1, Value(BOB + "\\Drudge Skulker", "Kills"));
             Assert.Equal(1, Value(BOB + "\\Drudge Skulker\\Trophies", "Pyreal Mote"));
         }

@@ -27,9 +27,28 @@ namespace TrophyHunter2.Tests
             string output = Play("loot", "loot", "cell lstMonsters 0 0", "show lstMonsters", "show lstTrophies");
 
             Assert.Equal("TrophyHunter2: 1 Pyreal Mote recieved from 1 Drudge Skulker (100% of kills)\n"
-                + "0: |I_OPEN | Drudge Skulker | 1 | 1\n1: |X_BOTTOM | Pyreal Mote | 1 (100%) | 0\n"
-                + "0: |I_CLOSED | Pyreal Mote | 1 | 0\n", output);
+                + "0: |I_OPEN | Drudge Skulker | 1 | 1\n1: |X_BOTTOM | Pyreal Mote | 1 (100%) | 1\n"
+                + "0: |I_CLOSED | Pyreal Mote | 1 | 1\n", output);
             Assert.Equal(1, Value(BOB + "\\Drudge Skulker\\Trophies", "Pyreal Mote"));
+        }
+
+        [Fact]
+        public void TrophiesTakenThisSessionAreCountedInBothListsSortBySessionAndStartAtZeroNextSession()
+        {
+            Play(DRUDGE_WITH_MOTE);
+            Play("type edtManualName \"Mana Stone\"", "click btnAddTrophy", "check chkTrackTrophies on",
+                "spawn 200 \"Corpse of Drudge Skulker\"", "spawn 201 \"Pyreal Mote\" 200", "select 201", "loot");
+
+            string taken = Play("click btnTrophySortSession", "click btnTrophySortSession", "cell lstTrophies 0 0",
+                "show lstTrophies", "cell lstMonsters 0 0", "show lstMonsters");
+            Game.Stop();
+            Restart();
+            string restored = Play(LOGIN, "show lstTrophies");
+
+            Assert.Equal("0: |I_OPEN | Pyreal Mote | 1 | 1\n1: |X_BOTTOM | Drudge Skulker | 1 (100%) | 1\n"
+                + "2: |I_CLOSED | Mana Stone | 0 | 0\n0: |I_OPEN | Drudge Skulker | 0 | 0\n"
+                + "1: |I_LEAF | Mana Stone | 0 (0%) | 0\n2: |X_BOTTOM | Pyreal Mote | 1 (0%) | 1\n", taken);
+            Assert.Contains("Pyreal Mote | 1 | 0\n", restored);
         }
 
         [Fact]
@@ -41,7 +60,7 @@ namespace TrophyHunter2.Tests
 
             string output = Play("loot", "show lstTrophies");
 
-            Assert.EndsWith("0: |I_OPEN | Mana Stone | 1 | 0\n1: |X_BOTTOM | Drudge Skulker | 1 (100%) | 0\n"
+            Assert.EndsWith("0: |I_OPEN | Mana Stone | 1 | 1\n1: |X_BOTTOM | Drudge Skulker | 1 (100%) | 1\n"
                 + "2: |I_CLOSED | Pyreal Mote | 0 | 0\n", output);
         }
 
@@ -59,7 +78,7 @@ namespace TrophyHunter2.Tests
             Assert.Equal("TrophyHunter2: 1 Pyreal Mote recieved from 0 Mosswart (0% of kills)\n"
                 + "0: |I_CLOSED | Drudge Skulker | 0 | 0\n1: |I_CLOSED | Mosswart | 0 | 0\n", added);
             Assert.Equal(1, Value(BOB + "\\Mosswart\\Trophies", "Pyreal Mote"));
-            Assert.Equal("0: |I_CLOSED | Pyreal Mote | 1 | 0\n", ignored);
+            Assert.Equal("0: |I_CLOSED | Pyreal Mote | 1 | 1\n", ignored);
         }
 
         [Fact]
