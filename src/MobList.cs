@@ -275,6 +275,7 @@ namespace TrophyHunter2
 										updateVal = String.Format("{0:d}",t.sessionCount);											
 										break;
 									case SESSION_MODE_XP:
+										updateVal = "";
 										break;
 								}										
 								m_list[MobList.COLUMN_SESSION_COUNT, row, MobList.LIST_TEXT] = updateVal;

@@ -7,9 +7,9 @@ namespace TrophyHunter2
     class WindowsAPI
     {
         [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern IntPtr LoadLibraryEx(string strFileName, IntPtr hFile, UInt64 ulFlags);
+        public static extern IntPtr LoadLibraryEx(string strFileName, IntPtr hFile, UInt32 ulFlags);
 
-        public static readonly UInt64 LOAD_LIBRARY_AS_DATAFILE = 0x00000002;
+        public static readonly UInt32 LOAD_LIBRARY_AS_DATAFILE = 0x00000002;
 
         [DllImport("Kernel32.dll", SetLastError = true)]
         public static extern Boolean FreeLibrary(IntPtr hModule);

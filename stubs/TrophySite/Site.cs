@@ -23,7 +23,8 @@ namespace TrophySite
         private readonly Dictionary<string, string> m_keys = new Dictionary<string, string>();
         private readonly Random m_random = new Random();
 
-        // Kills, trophies and kill locations received, by "kills MOB", "trophy MOB: TROPHY" and "location MOB: NS EW".
+        // Kills, trophies and kill locations received, by "kills MOB", "trophy MOB: TROPHY" and "location MOB: NS EW",
+        // and the updates received from each plugin version, by "version VERSION".
         public readonly SortedDictionary<string, int> Totals = new SortedDictionary<string, int>();
 
         // players: "Name@Server" of each player the site authorizes.
@@ -85,6 +86,7 @@ namespace TrophySite
                         response.StatusCode = 403;
                         return "Forbidden";
                     }
+                    Add("version " + form["version"], "1");
                     Record(form["update"]);
                     return NewKey(player);
                 case "/version.php":

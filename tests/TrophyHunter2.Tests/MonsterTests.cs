@@ -118,7 +118,7 @@ namespace TrophyHunter2.Tests
             Assert.Equal("TrophyHunter2: 0 Pyreal Mote recieved from 2 Drudge Skulker (0% of kills)\n"
                 + "0: |I_OPEN | Drudge Skulker | 2 | 2\n1: |X_BOTTOM | Pyreal Mote | 0 (0%) | 0\n", expanded);
             Assert.Equal("TrophyHunter2: List now showing session experience\n"
-                + "0: |I_OPEN | Drudge Skulker | 2 | 250K\n1: |X_BOTTOM | Pyreal Mote | 0 (0%) | 0 (0%)\n"
+                + "0: |I_OPEN | Drudge Skulker | 2 | 250K\n1: |X_BOTTOM | Pyreal Mote | 0 (0%) | \n"
                 + "TrophyHunter2: List now showing session count\n", experience);
             Assert.Equal("0: |I_CLOSED | Drudge Skulker | 2 | 2\n", collapsed);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Win32;
@@ -97,18 +98,22 @@ namespace TrophyHunter2.Tests
             StartSite("1.0");
             Play(CONNECT);
             Await(LIST, "lstOnline");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma decimal separator
 
             string waiting = Play("pos 12.34 -45.67 A9B40021", "spawn 100 Mite", "kill \"You killed the Mite!\"", "release 100",
                 "pos 0 0 A9B40121", "spawn 101 Mite", "kill \"You killed the Mite!\"", "release 101",
                 "spawn 200 \"Corpse of Mite\"", "spawn 201 \"Pyreal Mote\" 200", "spawn 202 \"Mana Stone\" 200", "show txtWaitingUpdates");
             Play("click btnSend");
             Await("Waiting: 0", "txtWaitingUpdates");
+            CultureInfo.CurrentCulture = culture;
 
             Assert.Equal("Waiting: 3\n", waiting);
             Assert.Equal(2, m_site.Totals["kills Mite"]);
             Assert.Equal(1, m_site.Totals["location Mite: 12.30 -45.70"]);
             Assert.Equal(1, m_site.Totals["trophy Mite: Pyreal Mote"]);
-            Assert.Equal(3, m_site.Totals.Count);
+            Assert.Equal(1, m_site.Totals["version 1.0.0.0"]);
+            Assert.Equal(4, m_site.Totals.Count);
 
             for (int i = 0; i < 26; i++)
                 Play("spawn " + (300 + i) + " Mite", "kill \"You killed the Mite!\"", "release " + (300 + i));

@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Globalization;
 using System.Net;
 using Decal.Adapter;
 using Microsoft.Win32;
@@ -110,7 +111,7 @@ namespace TrophyHunter2
 					foreach (PointF loc in m.locations.Keys)
 					{
 						int count = m.locations[loc];
-						sb.Append(String.Format("<loc ns=\"{0:f}\" ew=\"{1:f}\"", Math.Round(loc.X, 1), Math.Round(loc.Y, 1)));
+						sb.Append(String.Format(CultureInfo.InvariantCulture, "<loc ns=\"{0:f}\" ew=\"{1:f}\"", Math.Round(loc.X, 1), Math.Round(loc.Y, 1)));
 						if (count > 1)
 						{
 							sb.Append(String.Format(" count=\"{0:d}\"", count));
@@ -340,7 +341,7 @@ namespace TrophyHunter2
 
 				collection.Add("server", EntryPoint.getInstance().getServerName());
 				collection.Add("player", EntryPoint.getInstance().getCharacterName());
-				collection.Add("version", EntryPoint.getInstance().getVersion());
+				collection.Set("version", EntryPoint.getInstance().getVersion());
 
 				ServicePointManager.MaxServicePointIdleTime = 5000;
 				requestStartTime = DateTime.Now;
