@@ -430,27 +430,27 @@ namespace TrophyHunter2
                     return;
 
                 case BUTTON_SORT_NAME:
-                    m_mobList.Sort(1);
+                    m_mobList.Sort(MobList.COLUMN_NAME);
                     return;
 
                 case BUTTON_SORT_COUNT:
-                    m_mobList.Sort(2);
+                    m_mobList.Sort(MobList.COLUMN_KILL_COUNT);
                     return;
 
                 case BUTTON_SORT_SESSION:
-                    m_mobList.Sort(3);
+                    m_mobList.Sort(MobList.COLUMN_SESSION_COUNT);
                     return;
 
                 case BUTTON_TROPHY_SORT_NAME:
-                    m_trophyList.Sort(1);
+                    m_trophyList.Sort(TrophyList.COLUMN_NAME);
                     return;
 
                 case BUTTON_TROPHY_SORT_COUNT:
-                    m_trophyList.Sort(2);
+                    m_trophyList.Sort(TrophyList.COLUMN_KILL_COUNT);
                     return;
 
                 case BUTTON_TROPHY_SORT_SESSION:
-                    m_trophyList.Sort(3);
+                    m_trophyList.Sort(TrophyList.COLUMN_SESSION_COUNT);
                     return;
 
                 case BUTTON_ONLINE_SEND:

@@ -172,7 +172,7 @@ namespace TrophyHunter2
 				}
 				trophyKey.Close();
 			}
-			if  (m.kills > 32767)
+			if  (m.kills > Int16.MaxValue)
 			{
 				EntryPoint.DEBUG("Bad kill count detected for \"" + m.name
 					+ "\" (" + m.kills + " > " + (Int16.MaxValue) + ") resetting to trophy count");

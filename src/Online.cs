@@ -370,7 +370,7 @@ namespace TrophyHunter2
 					byte[] bytes = webRequest.UploadValues(requestURL, method, collection);
 
 					string responseAsString = System.Text.Encoding.ASCII.GetString(bytes);
-					Webrequest_End(200, responseAsString);
+					Webrequest_End((int)HttpStatusCode.OK, responseAsString);
 				}
 			}
 			catch (WebException we)
@@ -420,7 +420,7 @@ namespace TrophyHunter2
 					Byte[] bytes = e.Result;
 					String responseAsString = System.Text.Encoding.ASCII.GetString(bytes);
 
-					lastResponseCode = 200;
+					lastResponseCode = (int)HttpStatusCode.OK;
 					lastResponseText = responseAsString;
 				}
 			}

@@ -157,7 +157,7 @@ namespace TrophyHunter2
         {
             if (IntPtr.Zero != EntryPoint.hInstIcons)
             {
-                int icon = System.Convert.ToInt32(m_list.get_Data(COLUMN_TREE_ICON, row, 1));
+                int icon = System.Convert.ToInt32(m_list.get_Data(COLUMN_TREE_ICON, row, LIST_ICON));
                 return (isTrophy(row) && icon == IDI_ICON_TREE_OPEN);
             }
             else
@@ -176,7 +176,7 @@ namespace TrophyHunter2
         {
             if (IntPtr.Zero != EntryPoint.hInstIcons)
             {
-                int icon = System.Convert.ToInt32(m_list.get_Data(COLUMN_TREE_ICON, row, 1));
+                int icon = System.Convert.ToInt32(m_list.get_Data(COLUMN_TREE_ICON, row, LIST_ICON));
                 switch (icon)
                 {
                     case IDI_ICON_TREE_OPEN:
@@ -189,7 +189,7 @@ namespace TrophyHunter2
             }
             else
             {
-                Object o = m_list.get_Data(COLUMN_TREE_ICON, row, 0);
+                Object o = m_list.get_Data(COLUMN_TREE_ICON, row, LIST_TEXT);
                 return (null != o &&
                             (TEXT_ICON[ICON_OPEN].Equals(o.ToString()) ||
                             TEXT_ICON[ICON_CLOSED].Equals(o.ToString()) ||
@@ -206,12 +206,12 @@ namespace TrophyHunter2
         {
             if (IntPtr.Zero != EntryPoint.hInstIcons)
             {
-                int icon = System.Convert.ToInt32(m_list.get_Data(COLUMN_TREE_ICON, row, 1));
+                int icon = System.Convert.ToInt32(m_list.get_Data(COLUMN_TREE_ICON, row, LIST_ICON));
                 return (icon == IDI_ICON_TREE_CLOSED);
             }
             else
             {
-                Object o = m_list.get_Data(COLUMN_TREE_ICON, row, 0);
+                Object o = m_list.get_Data(COLUMN_TREE_ICON, row, LIST_TEXT);
                 return (null != o &&
                             TEXT_ICON[ICON_CLOSED].Equals(o.ToString())
                             );
@@ -526,10 +526,10 @@ namespace TrophyHunter2
                         }
                         switch (lastSortCol)
                         {
-                            case 1: // name
+                            case COLUMN_NAME:
                                 Array.Sort((string[])mobNames.Clone(), indexer);
                                 break;
-                            case 2: // kill count
+                            case COLUMN_KILL_COUNT:
                                 int[] mobValues = new int[mobCount];
                                 for (j = 0; j < mobCount; ++j)
                                 {
@@ -538,7 +538,7 @@ namespace TrophyHunter2
                                 }
                                 Array.Sort(mobValues, indexer);
                                 break;
-                            case 3: // miniquest count
+                            case COLUMN_SESSION_COUNT:
                                 mobValues = new int[mobCount];
                                 for (j = 0; j < mobCount; ++j)
                                 {
@@ -632,10 +632,10 @@ namespace TrophyHunter2
             if (selectedRow != -1)
             {
                 int uc = LIST_UNSELECTED_COLOR;
-                m_list.set_Color(0, selectedRow, uc);
-                m_list.set_Color(2, selectedRow, uc);
-                m_list.set_Color(1, selectedRow, uc);
-                m_list.set_Color(3, selectedRow, uc);
+                m_list.set_Color(COLUMN_TREE_ICON, selectedRow, uc);
+                m_list.set_Color(COLUMN_KILL_COUNT, selectedRow, uc);
+                m_list.set_Color(COLUMN_NAME, selectedRow, uc);
+                m_list.set_Color(COLUMN_SESSION_COUNT, selectedRow, uc);
             }
             selectedRow = -1;
         } // end clearSelection
@@ -648,10 +648,10 @@ namespace TrophyHunter2
             clearSelection();
             selectedRow = row;
             int uc = LIST_SELECTED_COLOR;
-            m_list.set_Color(0, selectedRow, uc);
-            m_list.set_Color(2, selectedRow, uc);
-            m_list.set_Color(1, selectedRow, uc);
-            m_list.set_Color(3, selectedRow, uc);
+            m_list.set_Color(COLUMN_TREE_ICON, selectedRow, uc);
+            m_list.set_Color(COLUMN_KILL_COUNT, selectedRow, uc);
+            m_list.set_Color(COLUMN_NAME, selectedRow, uc);
+            m_list.set_Color(COLUMN_SESSION_COUNT, selectedRow, uc);
         } // end selectRow(int row)
 
         /// <summary>
@@ -694,10 +694,10 @@ namespace TrophyHunter2
                 }
                 switch (sortColumn)
                 {
-                    case 1: // name
+                    case COLUMN_NAME:
                         Array.Sort((string[])trophyNames.Clone(), indexer);
                         break;
-                    case 2: // kill count
+                    case COLUMN_KILL_COUNT:
                         int[] trophyValues = new int[nt];
                         for (int j2 = 0; j2 < nt; ++j2)
                         {
@@ -706,7 +706,7 @@ namespace TrophyHunter2
                         }
                         Array.Sort(trophyValues, indexer);
                         break;
-                    case 3: // miniquest count
+                    case COLUMN_SESSION_COUNT:
                         trophyValues = new int[nt];
                         for (int j2 = 0; j2 < nt; ++j2)
                         {
