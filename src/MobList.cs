@@ -306,20 +306,14 @@ namespace TrophyHunter2
 
 		protected void setRowIcon(int row,  int iconNum)
 		{
-            object iconInfo, value;
-
             if (IntPtr.Zero != EntryPoint.hInstIcons)
             {
-                iconInfo = EntryPoint.hInstIcons;
-                m_list[MobList.COLUMN_TREE_ICON, row, MobList.LIST_TEXT] = iconInfo;
-
-                value = REAL_ICON[iconNum];
-                m_list[MobList.COLUMN_TREE_ICON, row, MobList.LIST_ICON] = value;
+                m_list[MobList.COLUMN_TREE_ICON, row, MobList.LIST_TEXT] = EntryPoint.hInstIcons;
+                m_list[MobList.COLUMN_TREE_ICON, row, MobList.LIST_ICON] = REAL_ICON[iconNum];
             }
             else
             {
-                value = TEXT_ICON[iconNum];
-                m_list[MobList.COLUMN_TREE_ICON, row, MobList.LIST_TEXT] = value;
+                m_list[MobList.COLUMN_TREE_ICON, row, MobList.LIST_TEXT] = TEXT_ICON[iconNum];
             }
 		}
 		/* AFTER THIS POINT DON'T DON'T USE row, row Index WILL CHANGE */
@@ -398,10 +392,9 @@ namespace TrophyHunter2
 
                 string name = m_list[COLUMN_NAME, rowFrom, MobList.LIST_TEXT].ToString();
                 Mob mob = findMob(name);
-				bool movingMob = !(mob==null);
 
 				bool wasOpen = isExpanded(rowFrom);
-				if (movingMob)
+				if (mob != null)
                 {
 					if (wasOpen)
 					{
@@ -443,8 +436,7 @@ namespace TrophyHunter2
 				string name = m_list[COLUMN_NAME,row,MobList.LIST_TEXT].ToString();
 				Mob mob = findMob(name);
 
-				bool mobFound = !(mob==null);
-				if (mobFound)
+				if (mob != null)
 				{
 					int py = mob.trophies.Count;
 					if (py > 0)
@@ -480,8 +472,7 @@ namespace TrophyHunter2
 				string name = m_list[COLUMN_NAME,row,MobList.LIST_TEXT].ToString();
 				Mob mob = findMob(name);
 
-				bool mobFound = !(mob==null);
-				if (mobFound)
+				if (mob != null)
 				{
 					int py = mob.trophies.Count;
 					if (py > 0)
@@ -538,8 +529,7 @@ namespace TrophyHunter2
 							m_list.InsertRow(newRow);
 							setRowIcon(newRow,(i==py-1)?ICON_BOTTOM:ICON_LEAF);
 
-							val = t.name;
-							m_list[MobList.COLUMN_NAME,newRow,MobList.LIST_TEXT]=val;
+							m_list[MobList.COLUMN_NAME,newRow,MobList.LIST_TEXT]=t.name;
 
 							switch (sessionMode)
 							{
@@ -814,11 +804,9 @@ namespace TrophyHunter2
 				{
 					Array.Reverse(array);
 				}
-				object n;
 				for (i=0;i<l;i++)
 				{
-					n = names[array[i]];
-					m_list[MobList.COLUMN_NAME,i,MobList.LIST_TEXT]=n;
+					m_list[MobList.COLUMN_NAME,i,MobList.LIST_TEXT]=names[array[i]];
 				}
 
 				fixRowNumbers();

@@ -124,16 +124,13 @@ namespace TrophyHunter2
 				sb.Append("</mobs>");
 
 				String message = sb.ToString();
-				Int64 key = sb.Length;
-				Int64 gzlength = message.Length;
 				EntryPoint.USER_DEBUG("Starting WebClient Request...");
-				WebClient webRequest = new WebClient();
 
 				NameValueCollection postData = new NameValueCollection();
 				postData.Add("rand", onlineKey);
 				postData.Add("update", message);
 				postData.Add("key", "" + sb.Length);
-				postData.Add("len", "" + gzlength);
+				postData.Add("len", "" + message.Length);
 				postData.Add("version", EntryPoint.getInstance().getVersion());
 				if (async)
 				{

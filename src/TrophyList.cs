@@ -272,7 +272,7 @@ namespace TrophyHunter2
                             if (null != mob)
                             {
                                 float percent = trophy.count == 0
-                                    ? 0 : (float)(mob.kills * 100f / trophy.count);
+                                    ? 0 : mob.kills * 100f / trophy.count;
                                 if (percent > 0 && percent < 1)
                                 {
                                     value = String.Format(
@@ -409,9 +409,8 @@ namespace TrophyHunter2
                 // rip out row
                 string t = m_list.get_Data(COLUMN_NAME, rowFrom, LIST_TEXT).ToString();
                 Trophy m = findTrophy(t);
-                bool bmustExpand = (null != m);
                 bool bExpanded = isExpanded(rowFrom);
-                if (bmustExpand)
+                if (null != m)
                 {
                     if (bExpanded)
                     {
@@ -461,8 +460,7 @@ namespace TrophyHunter2
                 // Trophy backing list must be live
                 string text = m_list.get_Data(COLUMN_NAME, row, LIST_TEXT).ToString();
                 Trophy trophy = findTrophy(text);
-                bool matching = (null != trophy);
-                if (matching)
+                if (null != trophy)
                 {
                     // restore to closed node
                     int mobCount = trophy.mobs.Count;
@@ -504,8 +502,7 @@ namespace TrophyHunter2
                 // Trophy backing list must be live
                 string text = m_list.get_Data(COLUMN_NAME, row, LIST_TEXT).ToString();
                 Trophy m = findTrophy(text);
-                bool bBackingList = (null != m);
-                if (bBackingList)
+                if (null != m)
                 {
                     // expand node to open indicate collapse image
                     int mobCount = m.mobs.Count;
@@ -566,7 +563,7 @@ namespace TrophyHunter2
                                 );
                             m_list.set_Data(COLUMN_SESSION_COUNT, i, LIST_TEXT, ref value);
                             // compute kill percentage
-                            float percent = m.count == 0 ? 0 : (float)(mm.kills * 100f / m.count);
+                            float percent = m.count == 0 ? 0 : mm.kills * 100f / m.count;
 
                             if (percent > 0 && percent < 1)
                             {
@@ -681,8 +678,7 @@ namespace TrophyHunter2
                 i = 0;
                 foreach (Trophy t in trophies.Values)
                 {
-                    Trophy m = t;
-                    trophyNames[i++] = m.name;
+                    trophyNames[i++] = t.name;
                 }
                 if (lastSortCol == sortColumn)
                 {
