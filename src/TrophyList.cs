@@ -117,35 +117,35 @@ namespace TrophyHunter2
         /// </summary>
         public void addTrophy(string trophy, string mobName, int count, bool session = false)
         {
-            Trophy m = findTrophy(trophy);
-            if (m == null)
+            Trophy t = findTrophy(trophy);
+            if (t == null)
             {
-                m = new Trophy(trophy, 0);
-                trophies.Add(trophy, m);
-                m.row = m_list.AddRow();
+                t = new Trophy(trophy, 0);
+                trophies.Add(trophy, t);
+                t.row = m_list.AddRow();
             }
-            int shownMobs = collapse(m.row); // its monsters are shown again below, counted
+            int shownMobs = collapse(t.row); // its monsters are shown again below, counted
             if (mobName != null)
             {
-                m.addFromMob(mobName, count);
+                t.addFromMob(mobName, count);
                 if (session) // taken this session, not restored at login
                 {
-                    m.sessionCount += count;
-                    m.mobs[mobName].sessionCount += count;
+                    t.sessionCount += count;
+                    t.mobs[mobName].sessionCount += count;
                 }
             }
             else
             {
-                m.count += count;
+                t.count += count;
             }
-            updateRowText(m.row, m);
-            if (EntryPoint.getInstance().isMoveTrophyToTop() && m.row != 0)
+            updateRowText(t.row, t);
+            if (EntryPoint.getInstance().isMoveTrophyToTop() && t.row != 0)
             {
-                move(m.row, 0);
+                move(t.row, 0);
             }
             if (shownMobs > 0)
             {
-                expand(m.row);
+                expand(t.row);
             }
         } // end addTrophy(string trophy, string mobName, int count)
 
@@ -314,12 +314,12 @@ namespace TrophyHunter2
         /// <summary>
         /// Set the trophy forest node/leaf icons
         /// </summary>
-        protected void setRowIcon(int row, Trophy m, bool expanded)
+        protected void setRowIcon(int row, Trophy t, bool expanded)
         {
             int iconNum = expanded ? ICON_OPEN :
-                                m.mobs.Count == 0 ? ICON_EMPTY : ICON_CLOSED;
+                                t.mobs.Count == 0 ? ICON_EMPTY : ICON_CLOSED;
             setRowIcon(row, iconNum);
-        } // end setRowIcon(int row, Trophy m, bool expanded)
+        } // end setRowIcon(int row, Trophy t, bool expanded)
 
         /// <summary>
         /// Set the icon for a given row to a forest element
@@ -407,10 +407,10 @@ namespace TrophyHunter2
                     return;
                 }
                 // rip out row
-                string t = m_list.get_Data(COLUMN_NAME, rowFrom, LIST_TEXT).ToString();
-                Trophy m = findTrophy(t);
+                string name = m_list.get_Data(COLUMN_NAME, rowFrom, LIST_TEXT).ToString();
+                Trophy t = findTrophy(name);
                 bool bExpanded = isExpanded(rowFrom);
-                if (null != m)
+                if (null != t)
                 {
                     if (bExpanded)
                     {
@@ -430,7 +430,7 @@ namespace TrophyHunter2
                     }
 
                     // re-set text
-                    updateRowText(rowTo, m);
+                    updateRowText(rowTo, t);
                     fixRowNumbers();
                     if (bExpanded)
                     {
@@ -501,21 +501,21 @@ namespace TrophyHunter2
                 int countAdded = 0;
                 // Trophy backing list must be live
                 string text = m_list.get_Data(COLUMN_NAME, row, LIST_TEXT).ToString();
-                Trophy m = findTrophy(text);
-                if (null != m)
+                Trophy t = findTrophy(text);
+                if (null != t)
                 {
                     // expand node to open indicate collapse image
-                    int mobCount = m.mobs.Count;
+                    int mobCount = t.mobs.Count;
                     if (mobCount > 0)
                     {
                         int i = row + 1;
-                        setRowIcon(row, m, /* expanded */true);
+                        setRowIcon(row, t, /* expanded */true);
 
                         // populate in sort order
                         string[] mobNames = new string[mobCount];
                         int[] indexer = new int[mobCount];
                         int j = 0;
-                        foreach (string k in m.mobs.Keys)
+                        foreach (string k in t.mobs.Keys)
                         {
                             mobNames[j] = k;
                             indexer[j] = j;
@@ -530,7 +530,7 @@ namespace TrophyHunter2
                                 int[] mobValues = new int[mobCount];
                                 for (j = 0; j < mobCount; ++j)
                                 {
-                                    Mob mob = m.mobs[mobNames[j]];
+                                    Mob mob = t.mobs[mobNames[j]];
                                     mobValues[j] = mob.kills;
                                 }
                                 Array.Sort(mobValues, indexer);
@@ -539,7 +539,7 @@ namespace TrophyHunter2
                                 mobValues = new int[mobCount];
                                 for (j = 0; j < mobCount; ++j)
                                 {
-                                    Mob mob = m.mobs[mobNames[j]];
+                                    Mob mob = t.mobs[mobNames[j]];
                                     mobValues[j] = mob.sessionCount;
                                 }
                                 Array.Sort(mobValues, indexer);
@@ -552,29 +552,29 @@ namespace TrophyHunter2
                         object value;
                         for (j = 0; j < mobCount; j++)
                         {
-                            Mob mm = findMob(m, mobNames[indexer[j]]);
+                            Mob mob = findMob(t, mobNames[indexer[j]]);
                             m_list.InsertRow(i);
                             
                             setRowIcon(i, j == mobCount - 1 ? ICON_BOTTOM : ICON_LEAF);
-                            value = mm.name;
+                            value = mob.name;
                             m_list.set_Data(COLUMN_NAME, i, LIST_TEXT, ref value);
                             value = String.Format(
-                                "{0:d}", mm.sessionCount
+                                "{0:d}", mob.sessionCount
                                 );
                             m_list.set_Data(COLUMN_SESSION_COUNT, i, LIST_TEXT, ref value);
                             // compute kill percentage
-                            float percent = m.count == 0 ? 0 : mm.kills * 100f / m.count;
+                            float percent = t.count == 0 ? 0 : mob.kills * 100f / t.count;
 
                             if (percent > 0 && percent < 1)
                             {
                                 value = String.Format(
-                                    "{0:d} ({1:F1}%)", mm.kills, percent
+                                    "{0:d} ({1:F1}%)", mob.kills, percent
                                     );
                             }
                             else
                             {
                                 value = String.Format(
-                                    "{0:d} ({1:d}%)", mm.kills, (int)percent
+                                    "{0:d} ({1:d}%)", mob.kills, (int)percent
                                     );
                             }
                             m_list.set_Data(COLUMN_KILL_COUNT, i, LIST_TEXT, ref value);
@@ -628,11 +628,11 @@ namespace TrophyHunter2
         {
             if (selectedRow != -1)
             {
-                int uc = LIST_UNSELECTED_COLOR;
-                m_list.set_Color(COLUMN_TREE_ICON, selectedRow, uc);
-                m_list.set_Color(COLUMN_KILL_COUNT, selectedRow, uc);
-                m_list.set_Color(COLUMN_NAME, selectedRow, uc);
-                m_list.set_Color(COLUMN_SESSION_COUNT, selectedRow, uc);
+                int color = LIST_UNSELECTED_COLOR;
+                m_list.set_Color(COLUMN_TREE_ICON, selectedRow, color);
+                m_list.set_Color(COLUMN_KILL_COUNT, selectedRow, color);
+                m_list.set_Color(COLUMN_NAME, selectedRow, color);
+                m_list.set_Color(COLUMN_SESSION_COUNT, selectedRow, color);
             }
             selectedRow = -1;
         } // end clearSelection
@@ -644,11 +644,11 @@ namespace TrophyHunter2
         {
             clearSelection();
             selectedRow = row;
-            int uc = LIST_SELECTED_COLOR;
-            m_list.set_Color(COLUMN_TREE_ICON, selectedRow, uc);
-            m_list.set_Color(COLUMN_KILL_COUNT, selectedRow, uc);
-            m_list.set_Color(COLUMN_NAME, selectedRow, uc);
-            m_list.set_Color(COLUMN_SESSION_COUNT, selectedRow, uc);
+            int color = LIST_SELECTED_COLOR;
+            m_list.set_Color(COLUMN_TREE_ICON, selectedRow, color);
+            m_list.set_Color(COLUMN_KILL_COUNT, selectedRow, color);
+            m_list.set_Color(COLUMN_NAME, selectedRow, color);
+            m_list.set_Color(COLUMN_SESSION_COUNT, selectedRow, color);
         } // end selectRow(int row)
 
         /// <summary>
@@ -697,8 +697,8 @@ namespace TrophyHunter2
                         int[] trophyValues = new int[nt];
                         for (int j2 = 0; j2 < nt; ++j2)
                         {
-                            Trophy mm = findTrophy(trophyNames[j2]);
-                            trophyValues[j2] = mm.count;
+                            Trophy t = findTrophy(trophyNames[j2]);
+                            trophyValues[j2] = t.count;
                         }
                         Array.Sort(trophyValues, indexer);
                         break;
@@ -706,8 +706,8 @@ namespace TrophyHunter2
                         trophyValues = new int[nt];
                         for (int j2 = 0; j2 < nt; ++j2)
                         {
-                            Trophy mm = findTrophy(trophyNames[j2]);
-                            trophyValues[j2] = mm.sessionCount;
+                            Trophy t = findTrophy(trophyNames[j2]);
+                            trophyValues[j2] = t.sessionCount;
                         }
                         Array.Sort(trophyValues, indexer);
                         break;
@@ -731,8 +731,8 @@ namespace TrophyHunter2
                 // re-expand previously expanded trophies
                 for (i = 0; i < j; ++i)
                 {
-                    Trophy m = findTrophy(expandedKeys[i]);
-                    expand(m.row);
+                    Trophy t = findTrophy(expandedKeys[i]);
+                    expand(t.row);
                 }
 
             } // end sort
