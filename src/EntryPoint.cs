@@ -364,12 +364,12 @@ namespace TrophyHunter2
                             m_mobList.addMob(data, corpse);
                             data.Close();
                         }
-                        int sessionCount = m_mobList.addTrophy(corpse, name, 1);
+                        int trophyCount = m_mobList.addTrophy(corpse, name, 1);
                         int mobKills = m_mobList.findMob(corpse).kills;
-                        int perc = mobKills > 0 ? (sessionCount * 100) / mobKills : 0;
+                        int perc = mobKills > 0 ? (trophyCount * 100) / mobKills : 0;
                         TrophyOut(String.Format(
                             "{0:d} {1} recieved from {2:d} {3} ({4:d}% of kills)",
-                            sessionCount, name, mobKills, corpse, perc)
+                            trophyCount, name, mobKills, corpse, perc)
                         );
                     }
                     m_objectToCorpse.Remove(id);

@@ -155,7 +155,7 @@ namespace TrophyHunter2
 			m.name = name;
 			m.kills = Convert.ToInt32(key.GetValue("Kills"));
 			mobs.Add(m.name,m);
-			int totalTrophies = 0, trophiesBilled = 0;
+			int totalTrophies = 0, trophiesTaken = 0;
 			Microsoft.Win32.RegistryKey trophyKey = key.OpenSubKey("Trophies");
 
 			if (trophyKey != null)
@@ -168,7 +168,7 @@ namespace TrophyHunter2
 					m.addTrophy(tn,tc);
 					EntryPoint.getInstance().getTrophyList().addTrophy(tn, m.name, tc);
 					totalTrophies+=m.kills;
-					trophiesBilled+=m.trophyCount;				
+					trophiesTaken+=m.trophyCount;				
 				}
 				trophyKey.Close();
 			}
@@ -176,7 +176,7 @@ namespace TrophyHunter2
 			{
 				EntryPoint.DEBUG("Bad kill count detected for \"" + m.name
 					+ "\" (" + m.kills + " > " + (Int16.MaxValue) + ") resetting to trophy count");
-				m.kills = ((trophiesBilled>0)?trophiesBilled:1);
+				m.kills = ((trophiesTaken>0)?trophiesTaken:1);
 				Microsoft.Win32.RegistryKey mKey =EntryPoint.getInstance().getStatsKey().CreateSubKey(name);
 				mKey.SetValue("Kills",m.kills);				
 				mKey.Close();
@@ -438,16 +438,16 @@ namespace TrophyHunter2
 
 				if (mob != null)
 				{
-					int py = mob.trophies.Count;
-					if (py > 0)
+					int trophyCount = mob.trophies.Count;
+					if (trophyCount > 0)
 					{
 						setRowIcon(row,ICON_CLOSED);
-						for (int count=0;count<py;count++) 
+						for (int count=0;count<trophyCount;count++) 
 						{
 							m_list.DeleteRow(row+1);	 
 						}
 						fixRowNumbers();
-						offset = py;
+						offset = trophyCount;
 					}
 				}                                
 						
@@ -474,14 +474,14 @@ namespace TrophyHunter2
 
 				if (mob != null)
 				{
-					int py = mob.trophies.Count;
-					if (py > 0)
+					int trophyCount = mob.trophies.Count;
+					if (trophyCount > 0)
 					{
 						int newRow = row + 1;
 						setRowIcon(row,mob,true);		
 
-						string[] names = new string[py];				
-						int[] array = new int[py];
+						string[] names = new string[trophyCount];				
+						int[] array = new int[trophyCount];
 
 						int i=0;
 						foreach( string n in mob.trophies.Keys)
@@ -498,8 +498,8 @@ namespace TrophyHunter2
 								Array.Sort((string[])names.Clone(),array);
 								break;
 							case COLUMN_KILL_COUNT:
-								iArray = new int[py];
-								for (i =0 ; i< py; i++)
+								iArray = new int[trophyCount];
+								for (i =0 ; i< trophyCount; i++)
 								{	
 									Trophy t = mob.trophies[names[i]];
 									iArray[i] = t.count;
@@ -507,8 +507,8 @@ namespace TrophyHunter2
 								Array.Sort(iArray,array);
 								break;
 							case COLUMN_SESSION_COUNT:
-								iArray = new int[py];
-								for (i =0 ; i< py; i++)
+								iArray = new int[trophyCount];
+								for (i =0 ; i< trophyCount; i++)
 								{	
 									Trophy t = mob.trophies[names[i]];
 									iArray[i] = t.sessionCount;
@@ -522,12 +522,12 @@ namespace TrophyHunter2
 						}
 
 						object val;
-						for (i=0;i<py;i++) 
+						for (i=0;i<trophyCount;i++) 
 						{
 							Trophy t = findTrophy(mob,names[array[i]]);
 
 							m_list.InsertRow(newRow);
-							setRowIcon(newRow,(i==py-1)?ICON_BOTTOM:ICON_LEAF);
+							setRowIcon(newRow,(i==trophyCount-1)?ICON_BOTTOM:ICON_LEAF);
 
 							m_list[MobList.COLUMN_NAME,newRow,MobList.LIST_TEXT]=t.name;
 
@@ -557,7 +557,7 @@ namespace TrophyHunter2
 						}
 
 						fixRowNumbers();
-						offset = py;
+						offset = trophyCount;
 					}
 				}                                
 						
@@ -773,7 +773,7 @@ namespace TrophyHunter2
 					lastSortAscending = true;
 				}				
 				int[] iArray;
-				Mob m3;
+				Mob mob;
 				switch(sortColumn) 
 				{
 					case COLUMN_NAME:
@@ -783,8 +783,8 @@ namespace TrophyHunter2
 						iArray = new int[l];
 						for (i =0 ; i< l; i++)
 						{	
-							m3 = findMob(names[i]);
-							iArray[i] = m3.kills;
+							mob = findMob(names[i]);
+							iArray[i] = mob.kills;
 						}
 						Array.Sort(iArray,array);
 						break;
@@ -792,9 +792,9 @@ namespace TrophyHunter2
 						iArray = new int[l];
 						for (i =0 ; i< l; i++)
 						{	
-							m3 = findMob(names[i]);
-							iArray[i] = (sessionMode==SESSION_MODE_COUNT)?m3.sessionCount:
-									    (sessionMode==SESSION_MODE_XP)   ?m3.xp
+							mob = findMob(names[i]);
+							iArray[i] = (sessionMode==SESSION_MODE_COUNT)?mob.sessionCount:
+									    (sessionMode==SESSION_MODE_XP)   ?mob.xp
 										:i;
 						}
 						Array.Sort(iArray,array);
@@ -818,8 +818,8 @@ namespace TrophyHunter2
 				// expand what was expanded
 				for (i=0;i<expandedMobCount;i++)
 				{
-					m3 = findMob(expandedMobNames[i]);
-					expand(m3.row);
+					mob = findMob(expandedMobNames[i]);
+					expand(mob.row);
 				}
 			}
 			catch (System.Exception ex)

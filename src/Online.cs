@@ -161,9 +161,9 @@ namespace TrophyHunter2
 
 		/*
 		 * IsTrophy
-		 * return:	true if the mob name is a trophy, false otherwise
+		 * return:	true if the name is a trophy, false otherwise
 		 * 
-		 * Returns true if trophies includes the mob name as a key
+		 * Returns true if trophies includes the name as a key
 		 */
 		public bool IsTrophy(string name)
 		{
@@ -172,10 +172,10 @@ namespace TrophyHunter2
 
 		/*
 		 * IsNotifyTrophy
-		 * return:	true if the mob name is a trophy AND its enable checkbox is checked,
+		 * return:	true if the name is a trophy AND its enable checkbox is checked,
 		 *  false otherwise
 		 * 
-		 * Returns true if trophies includes the mob name as a key and the checkbox for notification is checked
+		 * Returns true if trophies includes the name as a key and the checkbox for notification is checked
 		 */
 		public bool IsNotifyTrophy(string name)
 		{
@@ -279,13 +279,13 @@ namespace TrophyHunter2
 		{
 			if (col == ONLINE_COLUMN_NOTIFY)
 			{
-				String mobName = (String)m_list[ONLINE_COLUMN_NAME, row, LIST_TEXT];
-				if (IsTrophy(mobName))
+				String trophyName = (String)m_list[ONLINE_COLUMN_NAME, row, LIST_TEXT];
+				if (IsTrophy(trophyName))
 				{
 					RegistryKey onlineTrophies = EntryPoint.getInstance().getStatsKey().CreateSubKey("Online Trophies");
-					RegistryKey mob = onlineTrophies.CreateSubKey(mobName);
-					mob.SetValue("Notify", Convert.ToBoolean(m_list[ONLINE_COLUMN_NOTIFY, row, LIST_ICON]));
-					mob.Close();
+					RegistryKey trophy = onlineTrophies.CreateSubKey(trophyName);
+					trophy.SetValue("Notify", Convert.ToBoolean(m_list[ONLINE_COLUMN_NOTIFY, row, LIST_ICON]));
+					trophy.Close();
 					onlineTrophies.Close();
 				}
 			}
@@ -460,24 +460,24 @@ namespace TrophyHunter2
 						{
 							RegistryKey onlineTrophies = EntryPoint.getInstance().getStatsKey().CreateSubKey("Online Trophies");
 							m_list.Clear();
-							foreach (string mobName in trophies)
+							foreach (string trophyName in trophies)
 							{
-								if (mobName.Trim().Length > 0)
+								if (trophyName.Trim().Length > 0)
 								{
 									nRow = m_list.AddRow();
-									this.trophies[mobName] = nRow;
+									this.trophies[trophyName] = nRow;
 									Object Col = nRow + 1;
 									m_list[ONLINE_COLUMN_NUMBER, nRow, LIST_TEXT] = Col;
-									Col = mobName;
+									Col = trophyName;
 									m_list[ONLINE_COLUMN_NAME, nRow, LIST_TEXT] = Col;
 
-									RegistryKey mob = onlineTrophies.OpenSubKey(mobName);
+									RegistryKey trophy = onlineTrophies.OpenSubKey(trophyName);
 									Col = 1;
-									if (mob != null)
+									if (trophy != null)
 									{
-										Col = mob.GetValue("Notify");
+										Col = trophy.GetValue("Notify");
 										if (Col == null) Col = 1;
-										mob.Close();
+										trophy.Close();
 									}
 									m_list[ONLINE_COLUMN_NOTIFY, nRow, LIST_ICON] = Col;
 								}
