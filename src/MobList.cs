@@ -248,7 +248,7 @@ namespace TrophyHunter2
 				{									
 					// get our parent monster then our trophy
 					int j = row;
-					while (!((j-=1)<0))
+					while (--j >= 0)
 					{
 						string name = m_list[MobList.COLUMN_NAME, j, LIST_TEXT].ToString();						
 						mob = findMob(name);

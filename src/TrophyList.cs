@@ -113,7 +113,7 @@ namespace TrophyHunter2
         } // end findMob(Trophy trophy, string name)
 
         /// <summary>
-        /// Add a trophy to the miniquest list.
+        /// Add a trophy to the trophy list.
         /// </summary>
         public void addTrophy(string trophy, string mobName, int count, bool session = false)
         {
